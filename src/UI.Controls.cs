@@ -13,9 +13,9 @@ public sealed partial class MainWindow
     void AlphaCombo_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         // The null check is needed because SelectedIndex is set in XAML, so this handler can fire
-        // during loading, before the control field is assigned. Index 1 means PreserveAlpha, and
+        // during loading, before the control field is assigned. Index 1 means PngSlightLoss, and
         // any other index means Auto.
-        if (AlphaCombo is not null) alpha = AlphaCombo.SelectedIndex == 1 ? AlphaOutputPolicy.PreserveAlpha : AlphaOutputPolicy.Auto;
+        if (AlphaCombo is not null) alpha = AlphaCombo.SelectedIndex == 1 ? AlphaOutputPolicy.PngSlightLoss : AlphaOutputPolicy.Auto;
     }
 
     void QualityCombo_SelectionChanged(object? sender, SelectionChangedEventArgs e)

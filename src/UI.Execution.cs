@@ -64,10 +64,10 @@ public sealed partial class MainWindow
                             await source.CopyToAsync(dest, ct);
                             return new MarkdownAssetWriteResult(false, "已保留原图片");
                         }
-                        // Unlike standalone images below, asset outputs pass overwrite: true.
+                        // Unlike standalone images below, assets keep their format; the .md names them.
                         var r = await encoder.ExecuteAsync(
                             runtime!.FfmpegPath, asset.InputPath, path, info, mode, quality, alpha,
-                            overwrite: true, ct);
+                            preserveInputFormat: true, ct);
                         // An asset counts as compressed only when the encoder did not fall back to
                         // copying.
                         return new MarkdownAssetWriteResult(!r.Copied, r.Message);
@@ -128,7 +128,7 @@ public sealed partial class MainWindow
                     var output = ImagePolicy.BuildOutputPath(job.InputPath, outputDirectory,
                         ImagePolicy.GetOutputExtension(info, mode));
                     var result = await encoder.ExecuteAsync(runtime?.FfmpegPath ?? "", job.InputPath, output,
-                        info, mode, quality, alpha, overwrite: false, token);
+                        info, mode, quality, alpha, preserveInputFormat: false, token);
                     job.Status = "已完成";
                     // For example, 153600 bytes show as "150.0 KB".
                     job.Result = $"{result.OutputBytes / 1024.0:0.0} KB · {result.Message}";
