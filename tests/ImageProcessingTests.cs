@@ -40,6 +40,18 @@ public sealed class ImageProcessingTests : IDisposable
         Assert.Equal(Path.Combine(folder, "solid_compressed.jpg"), solid.OutputPath);
         Assert.Equal([0xff, 0xd8], File.ReadAllBytes(solid.OutputPath)[..2]);
         Assert.False(solid.Copied);
+
+        // A 16×16 grey TIFF in one uncompressed tile: FFmpeg would decode it black, so it is refused.
+        var tiled = new MemoryStream();
+        using (var writer = new BinaryWriter(tiled))
+        {
+            writer.Write("II*\0"u8); writer.Write(8); writer.Write((short)10);
+            foreach (var (tag, type, value) in new (short, short, int)[] { (256, 3, 16), (257, 3, 16), (258, 3, 8), (259, 3, 1), (262, 3, 1), (277, 3, 1), (322, 3, 16), (323, 3, 16), (324, 4, 134), (325, 4, 256) })
+            { writer.Write(tag); writer.Write(type); writer.Write(1); writer.Write(value); }
+            writer.Write(0); writer.Write(Enumerable.Repeat((byte)200, 256).ToArray());
+        }
+        File.WriteAllBytes(Path.Combine(folder, "scan.tif"), tiled.ToArray());
+        Assert.False((await new FfprobeRunner().AnalyzeAsync(tools.FfprobePath, tools.FfmpegPath, Path.Combine(folder, "scan.tif"))).IsSupported);
     }
 
     [Fact]

@@ -38,11 +38,15 @@ public sealed class MarkdownTests : IDisposable
             # Notes
             ![a](<img/a b.png> "title") and again ![again](./img/a%20b.png)
             <img alt="photo" src="photo.jpg">
-            ![gone](gone.png) ![remote](https://example.com/x.png)
+            ![gone](gone.png) ![remote](https://example.com/x.png) ![shot](shot(1).png)
+            ![logo][Brand  Logo] and a [link][s]
+
+            [brand logo]: logo.png "Logo"
+            [s]: page.md
             """);
 
         var plan = MarkdownDocumentService.Scan(document);
-        Assert.Equal(["img/a b.png", "photo.jpg", "gone.png"], plan.Assets.Select(a => a.ReferencePath));
+        Assert.Equal(["img/a b.png", "photo.jpg", "gone.png", "shot(1).png", "logo.png"], plan.Assets.Select(a => a.ReferencePath));
         Assert.Equal(Path.Combine(folder, "gone.png"), plan.Assets[2].InputPath);
         Assert.Equal(1, plan.SkippedReferenceCount);
 
@@ -52,7 +56,7 @@ public sealed class MarkdownTests : IDisposable
         Assert.Equal(File.ReadAllBytes(document), File.ReadAllBytes(result.OutputDocumentPath));
         Assert.Equal([137, 80], File.ReadAllBytes(Path.Combine(result.OutputDirectory, "img", "a b.png"))[..2]);
         Assert.Equal([0xff, 0xd8], File.ReadAllBytes(Path.Combine(result.OutputDirectory, "photo.jpg"))[..2]);
-        Assert.Equal((2, 0, 1), (result.CompressedCount, result.PreservedCount, result.MissingCount));
+        Assert.Equal((2, 0, 3), (result.CompressedCount, result.PreservedCount, result.MissingCount));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Globalization;
 using System.Text.Json;
 using CyriZa.Mac.Models;
@@ -20,6 +21,9 @@ public sealed class FfprobeRunner
                 ImagePolicy.UnsupportedMessage(kind));
         try
         {
+            if (kind == ImageKind.Tiff && IsBlackDecodedTiff(inputPath))
+                return ImagePolicy.CreateUnsupported(inputPath,
+                    "JPEG 压缩或分块存储的 TIFF 暂不支持，FFmpeg 会解码成黑图。");
             // -count_frames makes nb_read_frames reliable for animated stills, at the cost of
             // decoding the whole file, hence the longer timeout.
             var output = await RunCaptureAsync(ffprobePath, new[]
@@ -63,6 +67,24 @@ public sealed class FfprobeRunner
                 "图片读取失败：" + exception.Message);
         }
     }
+    /// <summary>
+    /// FFmpeg's TIFF decoder gives an all-black picture, and no error, for JPEG compression
+    /// (tag 259 = 6 or 7) and for tiles (tags 322, 323), so the first IFD is read for them.
+    /// </summary>
+    private static bool IsBlackDecodedTiff(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        var little = bytes[0] == 'I';
+        int U16(int p) => little ? BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(p, 2)) : BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(p, 2));
+        var offset = checked((int)(little ? BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(4, 4)) : BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(4, 4))));
+        for (var i = 0; i < U16(offset); i++)
+        {
+            var entry = offset + 2 + i * 12;
+            if (U16(entry) is 322 or 323 || (U16(entry) == 259 && U16(entry + 8) is 6 or 7)) return true;
+        }
+        return false;
+    }
+
     private static bool IsAlphaCapable(string pixelFormat)
     {
         // Only pixel formats that can store alpha are probed further; pal8 is included because

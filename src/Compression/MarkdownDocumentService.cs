@@ -9,10 +9,20 @@ namespace CyriZa.Mac.Compression;
 public static partial class MarkdownDocumentService
 {
     /// <summary>
-    /// Inline images: ![alt](target "title"), the target also in &lt;…&gt;.
+    /// Inline images: ![alt](target "title"), the target also in &lt;…&gt; or holding balanced
+    /// parentheses, as in "shot(1).png".
     /// </summary>
-    [GeneratedRegex(@"!\[[^\]]*\]\(\s*(?:<([^>]*)>|([^\s)]+))(?:\s+(?:""[^""]*""|'[^']*'|\([^)]*\)))?\s*\)")]
+    [GeneratedRegex(@"!\[[^\]]*\]\(\s*(?:<([^>]*)>|((?:[^\s()]|\([^\s()]*\))+))(?:\s+(?:""[^""]*""|'[^']*'|\([^)]*\)))?\s*\)")]
     private static partial Regex InlineImage();
+
+    /// <summary>
+    /// Reference images: ![alt][label], ![label][] or ![label], with "[label]: target" elsewhere.
+    /// </summary>
+    [GeneratedRegex(@"!\[([^\]]*)\](?:\[([^\]]*)\])?(?!\()")]
+    private static partial Regex ReferenceImage();
+
+    [GeneratedRegex(@"^ {0,3}\[(?<label>[^\]]+)\]:[ \t]*(?:<([^>]*)>|(\S+))", RegexOptions.Multiline)]
+    private static partial Regex ReferenceDefinition();
 
     [GeneratedRegex(@"<img\b[^>]*?\bsrc\s*=\s*(?:""([^""]*)""|'([^']*)'|([^\s>]+))", RegexOptions.IgnoreCase)]
     private static partial Regex HtmlImage();
@@ -29,7 +39,12 @@ public static partial class MarkdownDocumentService
         var plan = new MarkdownDocumentPlan { InputPath = input, RootDirectory = Path.GetDirectoryName(input)! };
         var text = File.ReadAllText(input);
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var match in InlineImage().Matches(text).Concat(HtmlImage().Matches(text)).OrderBy(m => m.Index))
+        // Labels match case-insensitively with inner whitespace collapsed; only definitions that an
+        // image uses are listed, so a plain link's target is not taken for an image.
+        static string Label(string label) => string.Join(' ', label.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).ToLowerInvariant();
+        var labels = ReferenceImage().Matches(text).Select(m => Label(m.Groups[2].Length > 0 ? m.Groups[2].Value : m.Groups[1].Value)).ToHashSet();
+        var definitions = ReferenceDefinition().Matches(text).Where(m => labels.Contains(Label(m.Groups["label"].Value)));
+        foreach (var match in InlineImage().Matches(text).Concat(HtmlImage().Matches(text)).Concat(definitions).OrderBy(m => m.Index))
         {
             var target = match.Groups.Values.Skip(1).First(g => g.Success).Value;
             if (Scheme().IsMatch(target))
